@@ -62,9 +62,7 @@ namespace PT.Scheduler
 
     public class ScenarioEvents
     {
-        public delegate void MRPStatusUpdateHandler(SimulationProgress.Status a_status, object[] a_detailParams);
-
-        public event MRPStatusUpdateHandler MRPStatusUpdateEvent;
+        public event Action<SimulationProgress.Status, object[]> MRPStatusUpdateEvent;
 
         /// <summary>Called by the host as MRP reaches each stage.</summary>
         public void FireMRPStatusUpdate(SimulationProgress.Status a_status, params object[] a_detailParams)
