@@ -40,14 +40,20 @@ public class CustomizationTests
         Op(job, "M", "anchored", a_anchored: true);
         Op(job, "M", "locked", a_locked: true);
         Op(job, "M", "both", true, true);
-        var later = Op(job, "M", "later");
-        Op(AddJob(true), "M", "template", true, true);
+        Op(job, "M", "neither");
+        Op(AddJob(true), "M", "template");
         var handling = NewTransmissionProcessing();
 
-        Assert.Equal(new[] { "anchored anchored=True locked=", "locked anchored= locked=True", "both anchored=True locked=", "both anchored= locked=True" },
-            Changes(handling.RunPreprocessing(m_mrp, m_sd)));
-        later.Anchored = true;
-        Assert.Equal(new[] { "anchored anchored=False locked=", "locked anchored= locked=False", "both anchored=False locked=", "both anchored= locked=False" },
+        var before = handling.RunPreprocessing(m_mrp, m_sd);
+        Assert.Equal(new[] { "anchored anchored= locked=True", "locked anchored=True locked=", "neither anchored=True locked=", "neither anchored= locked=True" },
+            Changes(before));
+        // The host applies the changes before the optimize runs.
+        foreach (var change in before.ActivityUpdateList)
+        {
+            change.Activity.Operation.Anchored |= change.Anchored == true;
+            change.Activity.Operation.Locked |= change.Locked == true;
+        }
+        Assert.Equal(new[] { "anchored anchored= locked=False", "locked anchored=False locked=", "neither anchored=False locked=", "neither anchored= locked=False" },
             Changes(handling.RunPostprocessing(m_mrp, m_sd)));
     }
 

@@ -7,8 +7,8 @@ using PT.Transmissions;
 namespace TorviMex.MRP.NoImpact
 {
     /// <summary>
-    /// Flags anchored and locked activities before an MRP optimize and reverts exactly those flags
-    /// after it.
+    /// Anchors and locks the activities that are not yet anchored or locked before an MRP optimize
+    /// and reverts exactly those flags after it, leaving the user's own anchors and locks.
     /// </summary>
     internal class TransmissionProcessing : TransmissionHandling
     {
@@ -45,20 +45,20 @@ namespace TorviMex.MRP.NoImpact
                     {
                         var internalOp = (InternalOperation) op;
                         
-                        if (internalOp.Anchored)
+                        if (!internalOp.Anchored)
                         {
                             // The id is recorded so postprocessing can find the operation even if
                             // its flags change during planning.
                             m_anchoredOperations.Add(internalOp.Id);
-                            //Creating an activity change for the anchored operation
+                            //Creating an activity change to anchor the operation
                             var activityChange = new TransmissionHandlingResult.ActivityChange(internalOp.Activities.GetByIndex(0));
                             activityChange.Anchored = true; //Set to true
                             result.ActivityUpdateList.Add(activityChange);
                         }
 
-                        // Not an else branch: an operation that is both anchored and locked gets
+                        // Not an else branch: an operation that is neither anchored nor locked gets
                         // two separate changes.
-                        if (internalOp.Locked)
+                        if (!internalOp.Locked)
                         {
                             m_lockedOperations.Add(internalOp.Id);
                             var activityChange = new TransmissionHandlingResult.ActivityChange(internalOp.Activities.GetByIndex(0));
