@@ -53,7 +53,7 @@ foreach (string line in File.ReadLines(args[0]))
 }
 
 // Every non-abstract customization class of the plug-in assemblies, internal ones included.
-var customizations = new[] { "TorviMexMRPNoImpact", "TorviMexSampleSuccessorMOOverlap" }
+var customizations = new[] { "TorviMex.MRP.NoImpact", "TorviMex.Sample.SuccessorMOOverlap" }
     .SelectMany(a_name => Assembly.Load(a_name).GetTypes())
     .Where(a_type => !a_type.IsAbstract && typeof(Customization).IsAssignableFrom(a_type))
     .Select(a_type => (Customization)Activator.CreateInstance(a_type, true))
