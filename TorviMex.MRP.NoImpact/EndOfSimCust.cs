@@ -50,7 +50,7 @@ namespace TorviMex.MRP.NoImpact
                 aStatusCode = SimulationProgress.Status.Error;
             }
 
-            if ((int) aStatusCode == (int) PT.Scheduler.SimulationProgress.Status.MrpFinalOptimize)
+            if (aStatusCode == SimulationProgress.Status.MrpFinalOptimize)
             {
                 m_mrpFinalOptimize = true;
             }
